@@ -91,6 +91,20 @@ public class RENLAVIOLogicAdapter : ActionAdapterBase
             Trigger = null;
         }
 
+        /// <summary>
+        /// A value outside [Min, Max] sets the trigger to the time the excursion began, and a value
+        /// inside clears it.
+        /// </summary>
+        public void Update(double value, Ticks timestamp)
+        {
+            LastUpdate = timestamp;
+
+            if (value < Min || value > Max)
+                Trigger ??= timestamp;
+            else
+                Trigger = null;
+        }
+
         public override string ToString()
         {
             return $"min={Min}; max={Max}; Delay={Delay}; " +
