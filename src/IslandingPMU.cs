@@ -172,7 +172,7 @@ namespace IslandingDetection
                 status.Islanding = status.ExceedingLimit && time - status.LastValid.Value >= TimeSpan.FromSeconds(m_deltaFrequencyThresholdTime);
             }
 
-            return status.Islanding && !double.IsNaN(deltaFrequency);
+            return status.Islanding;
         }
 
         // Islanding when more than half of the other PMUs with a valid angle difference form islanding pairs with this one.
@@ -181,11 +181,15 @@ namespace IslandingDetection
             int validCount = 0;
             int islandingCount = 0;
 
+            // A PMU without a phase angle forms no angle pairs
+            if (PhaseKey is null)
+                return false;
+
             for (int i = 0; i < islanded.Count; i++)
             {
                 IslandingPMU other = islanded[i];
 
-                if (other == this || PhaseKey is null || other.PhaseKey is null)
+                if (other == this || other.PhaseKey is null)
                     continue;
 
                 double angleDifference = WrapAngle(m_angle - other.m_angle);
