@@ -252,6 +252,7 @@ namespace IslandingDetection
             finally
             {
                 m_disposed = true;
+                base.Dispose(disposing);
             }
         }
 

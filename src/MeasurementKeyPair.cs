@@ -19,6 +19,8 @@ namespace IslandingDetection {
         }
         public bool Equals(MeasurementKeyPair other) =>
             Key1.Equals(other.Key1) && Key2.Equals(other.Key2);
+        public override bool Equals(object obj) =>
+            obj is MeasurementKeyPair other && Equals(other);
         public override int GetHashCode() => HashCode.Combine(Key1, Key2);
     }
 }
