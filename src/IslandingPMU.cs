@@ -149,19 +149,12 @@ namespace IslandingDetection
 
             for (int i = 0; i < count; i++)
             {
-                double frequency = frequencies[frequencies.Length - count + i];
-                deltaFrequency = frequency - referenceFrequencies[referenceFrequencies.Length - count + i];
+                deltaFrequency = frequencies[frequencies.Length - count + i] - referenceFrequencies[referenceFrequencies.Length - count + i];
 
                 if (double.IsNaN(deltaFrequency))
-                {
-                    status.ConsecutiveNaNCount++;
                     continue;
-                }
 
                 DateTime time = ((DateTime)m_timestamp).AddTicks((i - count + 1) * TimeSpan.TicksPerSecond / m_framesPerSecond);
-                status.ConsecutiveNaNCount = 0;
-                status.LastFrequency = frequency;
-                status.LastDeviation = deltaFrequency;
                 status.ExceedingLimit = Math.Abs(deltaFrequency) > m_deltaFrequencyThreshold;
 
                 if (!status.ExceedingLimit)
@@ -228,7 +221,6 @@ namespace IslandingDetection
 
             DateTime time = m_timestamp;
             status.ConsecutiveNaNCount = 0;
-            status.LastAngleDifference = angleDifference;
             status.AngleComparison.Enqueue(angleDifference);
 
             while (status.AngleComparison.Count > m_angleWindowSize)
