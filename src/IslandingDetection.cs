@@ -493,7 +493,7 @@ namespace IslandingDetection
                 item.AddMeasurements(frame.Measurements, frame.Timestamp);
 
             bool frequencyIslanding = false;
-            bool anglebasedislanding = false;
+            bool angleBasedIslanding = false;
 
             // When no frequency input arrives in the frame, no check runs. Every PMU keeps its
             // previous Island value and the three summary flags publish 0.
@@ -565,7 +565,7 @@ namespace IslandingDetection
                                 item.Island += Increment(frequencyIsland, angleBasedIsland) ? 1 : 0;
 
                                 frequencyIslanding |= frequencyIsland;
-                                anglebasedislanding |= angleBasedIsland;
+                                angleBasedIslanding |= angleBasedIsland;
                             }
 
                             // For the first pass, need to populate some additional properties to be exposed via commands
@@ -595,13 +595,13 @@ namespace IslandingDetection
 
             List<IMeasurement> computedMeasurements = new List<IMeasurement>(3) {
                 // Update alarm state based on whether both frequency and angle-difference based islanding have occurred
-                Measurement.Clone(outputMeasurements[(int)Output.IslandingAlarm], frequencyIslanding && anglebasedislanding ? 1 : 0, frame.Timestamp),
+                Measurement.Clone(outputMeasurements[(int)Output.IslandingAlarm], frequencyIslanding && angleBasedIslanding ? 1 : 0, frame.Timestamp),
 
                 // Update output to indicate whether frequency islanding was detected
                 Measurement.Clone(outputMeasurements[(int)Output.FrequencyBasedIslanding], frequencyIslanding ? 1 : 0, frame.Timestamp),
 
                 // Update output to indicate whether angle islanding was detected
-                Measurement.Clone(outputMeasurements[(int)Output.AngleBasedIslanding], anglebasedislanding ? 1 : 0, frame.Timestamp)
+                Measurement.Clone(outputMeasurements[(int)Output.AngleBasedIslanding], angleBasedIslanding ? 1 : 0, frame.Timestamp)
             };
 
             // Update PMU islanding index for which ever islanding indicators indicate that islanding has occurred for PMU valid for comparison
