@@ -407,8 +407,8 @@ namespace IslandingDetection
                     // The output measurement has not been defined, need to create it now
                     string signalReference = SignalReference.ToString(tagName, SignalKind.Calculation);
                     OnStatusMessage(MessageLevel.Info, $"Creating output measurement \"{signalReference}\"...");
-                    string pmuType = $"{deviceName} {type.ToLowerInvariant()}";
-                    signalID = this.GetMeasurementRecord(deviceID ?? this.GetParentDevice("{0}!RESULTS"), tagName, null, signalReference, pmuType, SignalType.ALOG, "PPA").SignalID;
+                    string description = $"{deviceName} {type.ToLowerInvariant()}";
+                    signalID = this.GetMeasurementRecord(deviceID ?? this.GetParentDevice("{0}!RESULTS"), tagName, null, signalReference, description, SignalType.ALOG, "PPA").SignalID;
                     recordsAdded = true;
                 }
 
