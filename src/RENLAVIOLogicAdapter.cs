@@ -80,7 +80,7 @@ public class RENLAVIOLogicAdapter : ActionAdapterBase
         public bool IsAlarmRaised => Trigger is not null && TimeSinceTrigger >= Delay;
 
         // The time difference between when the alarm was trigreed and when it was last updated.
-        private TimeSpan TimeSinceTrigger => LastUpdate - Trigger!.GetValueOrDefault();
+        private TimeSpan TimeSinceTrigger => LastUpdate - Trigger.GetValueOrDefault();
 
         /// <summary>
         /// Only the trigger is reset. LastUpdate keeps its old value, but IsAlarmRaised is false
