@@ -484,8 +484,8 @@ namespace IslandingDetection
         /// <param name="frame">The <see cref="IFrame"/> of the measurements to compute from.</param>
         protected override void PublishFrame(IFrame frame, int index)
         {
-            // Gather all the frequency differences available for the current frame.
-            IEnumerable<double> frequencyDifferences = frame.Measurements
+            // Gather all the frequencies available for the current frame.
+            IEnumerable<double> frequencies = frame.Measurements
                 .Where(m => m_frequencyInputMeasurementKeys.Contains(m.Key))
                 .Select(m => m.Value.AdjustedValue);
 
@@ -497,10 +497,10 @@ namespace IslandingDetection
 
             // When no frequency input arrives in the frame, no check runs. Every PMU keeps its
             // previous Island value and the three summary flags publish 0.
-            if (frequencyDifferences.Any())
+            if (frequencies.Any())
             {
-                // Determine a common reference frequency for this frame using a median of the collected frequency difference
-                double referenceFrequency = frequencyDifferences.Median().First();
+                // Determine a common reference frequency for this frame using a median of the collected frequencies
+                double referenceFrequency = frequencies.Median().First();
 
                 // Set default reference frequency if none specified
                 if (double.IsNaN(referenceFrequency))
